@@ -41,6 +41,11 @@ internal enum DataRequest
 internal static class FacilityNative
 {
     /// <summary>
+    /// Message ids at offset 8 of a received message.
+    /// </summary>
+    internal const int SimConnectRecvIdException = 1, SimConnectRecvIdOpen = 2, SimConnectRecvIdQuit = 3;
+
+    /// <summary>
     /// Strings are passed as ANSI. The int results are SimConnect HRESULTs, where a negative value
     /// means failure.
     /// </summary>

@@ -12,10 +12,12 @@ internal static partial class Program
     private static readonly SimulatorConnectionIdentity RuntimeConnectionIdentity = new();
     private static long _runtimeConnectionGeneration;
     static bool _isConnected;
-    static TelemetryRequestGate _telemetryGate = new();
-    private static readonly TelemetryFrameTrigger TelemetryFrame = new();
-    private static (uint RequestId, long Timestamp)? _lastTelemetryCall;
-    private static (double FrameRate, double SimSpeed, long Timestamp)? _lastFrameSample;
+    /// <summary>
+    /// A frame is waited for at most a quarter second after the cycle is armed.
+    /// </summary>
+    private static readonly TelemetryFrameTrigger TelemetryFrame = new(Stopwatch.Frequency / 4);
+    private static (uint Sequence, long IssuedTicks)? _lastTelemetryCall;
+    private static (double Rate, double Speed, long Timestamp)? _lastFrameSample;
     static int _frameEventsSinceRequest;
     static bool _frameEventsAvailable;
     static uint? _approachPauseFlags;
@@ -322,7 +324,7 @@ internal static partial class Program
         );
         RecordReconnectDiagnostic(
             diagnosticState,
-            protocolCode: protocolCode
+            simconnectExceptionValue: protocolCode
         );
         Console.WriteLine($"SimConnect exception: {data.dwException}");
     }
@@ -361,6 +363,7 @@ internal static partial class Program
     static void OnRecvEventFrame(SimConnect sender, SIMCONNECT_RECV_EVENT_FRAME data)
     {
         long timestamp = Stopwatch.GetTimestamp();
+        if (ReferenceEquals(sender, _simConnect)) _frameEventsSinceRequest++;
         if (!ReferenceEquals(sender, _simConnect)
             || !TelemetryFrame.Observe(
                 data.uEventID,
@@ -411,7 +414,7 @@ internal static partial class Program
             // The call timestamp is stored before the request so the frame trigger and
             // _lastTelemetryCall share one time.
             _lastTelemetryCall = (cycle.Id, Stopwatch.GetTimestamp());
-            TelemetryFrame.RecordDataCall(_lastTelemetryCall.Value.Timestamp);
+            TelemetryFrame.RecordDataCall(_lastTelemetryCall.Value.IssuedTicks);
             _simConnect.RequestDataOnSimObject(
                 (DataRequest)cycle.Id,
                 DataDefinition.Telemetry,
@@ -526,7 +529,7 @@ internal static partial class Program
                 (TelemetryData)data.dwData[0],
                 receivedAt,
                 DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture),
-                (data.dwRequestID, provenance.CallResult, provenance.Age)
+                (data.dwRequestID, provenance.Status, provenance.Issued)
             );
             SendUdp(bytes);
             return;

@@ -57,7 +57,7 @@ internal static partial class Program
                             "acars_v2.msfs_facility_runway_geometry_raw.v1",
                         ["request_uuid"] = Guid.NewGuid().ToString(),
                     },
-                    throwOnUnexpected: false))
+                    reportFailure: false))
                 {
                     throw new InvalidDataException("runway_diagnostic_attachment_missing");
                 }
@@ -89,7 +89,7 @@ internal static partial class Program
                 injectedFailureFragment,
                 () => throw new InvalidOperationException(
                     "injected_optional_diagnostic_failure"),
-                throwOnUnexpected: false);
+                reportFailure: false);
             var injectedFailurePayload = JsonSerializer.Serialize(injectedFailureFragment);
             // An Action cannot be written as JSON, so attachment must report false and leave the
             // fragment serializable.
@@ -99,7 +99,7 @@ internal static partial class Program
                 {
                     ["unsupported"] = new Action(() => { }),
                 },
-                throwOnUnexpected: false);
+                reportFailure: false);
             var unsupportedPayload = JsonSerializer.Serialize(injectedFailureFragment);
 
             // This works on a copy because injectedFailureFragment is checked further down for the
@@ -519,9 +519,9 @@ internal static partial class Program
         _targetPort = options.Port;
         using var document = JsonDocument.Parse(BuildPayload(
             new TelemetryData(),
-            packetSequence: null,
-            availableFields: null,
-            simConnectWindow: null));
+            callbackTicks: null,
+            callbackUtc: null,
+            acquisition: null));
         var payloadRoot = document.RootElement;
         // The built payload must expose the managed identity as connector_-prefixed fields.
         if (payloadRoot.GetProperty("connector_managed_launch_id").GetString() !=
@@ -602,8 +602,8 @@ internal static partial class Program
         _aircraftLoadedEventSeq++;
         RecordReconnectDiagnostic(
             "aircraft_loaded",
-            observedAtUtc: observedUtc,
-            pathFingerprint: fingerprint);
+            observedUtc: observedUtc,
+            aircraftLoadedPathFingerprint: fingerprint);
         BeginIdentityRefresh("aircraft_loaded_event", incrementGeneration: true);
         // Assign after reset because the reset path owns the sanitized evidence field.
         _aircraftLoadedEvidence = evidence;
@@ -625,7 +625,7 @@ internal static partial class Program
         var current = TelemetryFrame.Current;
         if (current is not null && !current.Sent.HasValue)
         {
-            DispatchFrameTriggeredTelemetry(manual: true);
+            DispatchFrameTriggeredTelemetry(abandonFrame: true);
         }
         TelemetryFrame.Reset();
         _lastFrameSample = null;

@@ -27,52 +27,20 @@ internal static partial class Program
     private static readonly TimeSpan StatusLogInterval = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan OptionalDiagnosticFailureLogInterval = TimeSpan.FromSeconds(30);
 
-    private static SimConnect _simConnect;
     private static EventWaitHandle _simEvent;
     private static UdpClient _udpClient;
     private static IPEndPoint _udpEndpoint;
     private static RunwayFacilityDiagnosticService _runwayFacilityDiagnostics;
-    private static readonly SimulatorConnectionIdentity RuntimeConnectionIdentity = new();
-    private static long _runtimeConnectionGeneration;
 
-    private static bool _isConnected;
     private static DateTime _nextReconnectUtc = DateTime.MinValue;
     private static DateTime _nextStatusUtc = DateTime.MinValue;
     private static DateTime _nextRequestUtc = DateTime.MinValue;
     private static DateTime _lastSentUtc = DateTime.MinValue;
     private static int _sampleIntervalMs;
     private static TelemetryRequestGate _telemetryGate;
-    private static readonly TelemetryFrameTrigger TelemetryFrame = new();
-    private static (uint LastRequestId, long LastRequestTimestamp)? _lastTelemetryCall = null;
-    private static (double, double, long)? _lastFrameSample = null;
-    private static int _frameEventsSinceRequest = 0;
-    private static bool _frameEventsAvailable = false;
-    private static uint? _approachPauseFlags = null;
-    private static long _approachPauseGeneration = 0;
     private static bool _simConnectAssemblyResolverConfigured;
 
-    private static readonly bool AutomaticFmaEnabled;
-    private static bool _automaticFmaDefinitionRegistered;
-    private static AutomaticFmaData _latestAutomaticFma;
-    private static bool _hasAutomaticFma;
-    private static int _automaticFmaIdentityGeneration;
-    private static long _automaticFmaSequence;
-    private static string _automaticFmaObservedAtUtc;
-    private static DateTime _automaticFmaObservedUtc;
-    private static long _automaticFmaObservedTimestamp;
-    private static bool _fslabsFcuDefinitionRegistered;
-    private static bool _fslabsFcuDefinitionFailed;
-    private static readonly FslabsFcuRequestGate FslabsFcuGate = new(TimeSpan.FromMilliseconds(250), TimeSpan.FromMilliseconds(1500));
-    private static FslabsFcuDiagnosticsData _latestFslabsFcu;
-    private static bool _hasFslabsFcu;
-    private static int _fslabsFcuIdentityGeneration;
-    private static long _fslabsFcuProfileGeneration;
-    private static long _fslabsFcuSequence;
-    private static string _fslabsFcuObservedAtUtc;
-    private static DateTime _fslabsFcuObservedUtc;
-    private static long _fslabsFcuObservedTimestamp;
 
-    private static bool _simPaused;
     private static string _clientVersion;
     private static string _managedLaunchId;
     private static string _targetHost;
@@ -90,7 +58,6 @@ internal static partial class Program
     private static int _connectSuccessCount;
     private static int _reconnectAttemptCount;
     private static int _reconnectSuccessCount;
-    private static string _reconnectState = "unavailable";
     private static bool _reconnectDiagnosticWriteFailureLogged;
     private static string _lastRawIdentityAvailabilityState;
     private static string _lastRawIdentityFingerprint;
@@ -119,36 +86,22 @@ internal static partial class Program
     };
 
     private static bool _hasConnectedBefore;
-    private static int _aircraftIdentityGeneration = 0;
     private static int _aircraftLoadedEventSeq = 0;
-    private static bool _identityRefreshPending;
     private static string _identityRefreshReason;
     private static string _identityObservedAtUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture);
     private static string _stableTitle;
     private static string _stableAtcModel;
     private static string _stableAtcType;
-    private static string _stableAdapterHint;
     private static string _identityCandidateFingerprint;
     private static int _identityCandidateCount;
     private static string _identityRejectionReason;
     private static string _lastAircraftLoadedFingerprint;
     private static DateTime _lastAircraftLoadedEventUtc = DateTime.MinValue;
-    private static Dictionary<string, object> _aircraftLoadedEvidence;
+    private static Dictionary<string, object> _aircraftLoadedEvidence = EmptyAircraftLoadedEvidence(null);
     private static string _aircraftLoadedObservedAtUtc;
 
     private static long _connectorPacketSequence = 0;
 
-    private static NavigationDiagnosticsData _latestNavigationDiagnostics;
-    private static bool _hasNavigationDiagnostics;
-    private static bool _navigationDiagnosticsDefinitionRegistered;
-    private static long _navigationDiagnosticsSequence;
-    private static string _navigationDiagnosticsObservedAtUtc;
-
-    private static UniversalApDiagnosticsData _latestUniversalApDiagnostics;
-    private static bool _universalApDefinitionRegistered;
-    private static bool _hasUniversalApDiagnostics;
-    private static long _universalApSequence;
-    private static string _universalApObservedAtUtc;
     private static long _optionalDiagnosticFailureCount;
     private static DateTime _nextOptionalDiagnosticFailureLogUtc = DateTime.MinValue;
 
@@ -329,14 +282,14 @@ internal static partial class Program
                 // reconnect delay.
                 BeginReconnectCycle();
                 _reconnectState = "receive_failed";
-                RecordReconnectDiagnostic("receive_failure", error: ex);
+                RecordReconnectDiagnostic("receive_failure", exception: ex);
                 DisconnectSimConnect("receive_failure");
             }
 
             long now = Stopwatch.GetTimestamp();
             if (_simConnect != null && TelemetryFrame.Ready(now))
             {
-                DispatchFrameTriggeredTelemetry(drainBacklog: false);
+                DispatchFrameTriggeredTelemetry(abandonFrame: false);
             }
 
             // The next request is scheduled from the time RequestOnce finishes, so processing time
@@ -469,7 +422,7 @@ internal static partial class Program
             _reconnectState = "connect_open_failed";
             // The delay is measured from the start of this attempt.
             _nextReconnectUtc = now + ReconnectDelay;
-            RecordReconnectDiagnostic("connect_open_failure", error: ex);
+            RecordReconnectDiagnostic("connect_open_failure", exception: ex);
             Console.WriteLine($"SimConnect not available ({ex.Message}). Retrying in {ReconnectDelay.TotalSeconds:0}s...");
         }
     }
@@ -528,7 +481,7 @@ internal static partial class Program
             // This also runs at shutdown, where the loop has already stopped.
             _nextReconnectUtc = DateTime.UtcNow + ReconnectDelay;
             _reconnectState = disconnectSource == "connector_shutdown" ? "connector_shutdown" : "disconnected";
-            RecordReconnectDiagnostic("disconnect", source: disconnectSource);
+            RecordReconnectDiagnostic("disconnect", disconnectSource: disconnectSource);
             Console.WriteLine("Disconnected from SimConnect.");
         }
     }
