@@ -518,7 +518,7 @@ internal static partial class Program
                 return;
             }
             long receivedAt = Stopwatch.GetTimestamp();
-            // Accept yields the call result and age that travel in the payload alongside the
+            // Accept yields the status and issue time that travel in the payload alongside the
             // request id.
             var provenance = _telemetryGate.Accept(
                 data.dwRequestID,
