@@ -31,7 +31,7 @@ public class SIMCONNECT_RECV_EXCEPTION : SIMCONNECT_RECV
 
 public class SIMCONNECT_RECV_SIMOBJECT_DATA : SIMCONNECT_RECV
 {
-    public uint dwRequestID, dwObjectID, dwDefineID, dwFlags;
+    public uint dwRequestID, dwDefineID, dwFlags;
     public object[] dwData = [];
 }
 
@@ -64,7 +64,7 @@ public sealed class SimConnect : IDisposable
     /// <summary>
     /// dwException of a data request whose definition or struct does not fit.
     /// </summary>
-    public const uint ExceptionDataDefinition = 1;
+    private const uint ExceptionDataDefinition = 1;
 
     readonly string _statePath;
     readonly EventWaitHandle? _signal;
@@ -152,7 +152,7 @@ public sealed class SimConnect : IDisposable
         finally { handle.Free(); }
         Queue(() => OnRecvSimobjectData?.Invoke(this, new SIMCONNECT_RECV_SIMOBJECT_DATA
         {
-            dwRequestID = request, dwObjectID = objectId, dwDefineID = define, dwFlags = (uint)flags, dwData = [data],
+            dwRequestID = request, dwDefineID = define, dwFlags = (uint)flags, dwData = [data],
         }));
     }
 
