@@ -40,7 +40,6 @@ internal static partial class Program
     private static TelemetryRequestGate _telemetryGate;
     private static bool _simConnectAssemblyResolverConfigured;
 
-
     private static string _clientVersion;
     private static string _managedLaunchId;
     private static string _targetHost;
