@@ -254,7 +254,7 @@ internal sealed class FacilityStreamCapture : IDisposable
     /// </summary>
     static string? SafeStatus(Dictionary<string, object> identity) =>
         identity.TryGetValue("status", out var value) && value is string status ? SafeStatusToken(status) : null;
-    static string? SafeStatusToken(string value) {
+    internal static string? SafeStatusToken(string value) {
         // Runs of disallowed characters collapse to one underscore, then the result is cut to 64
         // characters. Example: "open (ok)" becomes "open_ok_".
         var cleaned = Regex.Replace(value, "[^a-zA-Z0-9_]+", "_");

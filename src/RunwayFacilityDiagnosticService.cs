@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 /// <summary>
 /// Serves the loopback control port. An FSLabs profile confirmation is checked and handed to the
@@ -85,13 +84,9 @@ internal sealed class RunwayFacilityDiagnosticService : IDisposable
     public void Dispose() => _socket?.Dispose();
 
     /// <summary>
-    /// Runs of characters outside [A-Za-z0-9_] become one underscore, cut to 64 characters.
+    /// Bounded like the capture's own status tokens.
     /// </summary>
-    internal static string SafeToken(string value)
-    {
-        var cleaned = Regex.Replace(value ?? string.Empty, "[^a-zA-Z0-9_]+", "_");
-        return cleaned[..Math.Min(cleaned.Length, 64)];
-    }
+    internal static string SafeToken(string value) => FacilityStreamCapture.SafeStatusToken(value ?? string.Empty)!;
 
     private void Handle(byte[] datagram, IPEndPoint sender)
     {
