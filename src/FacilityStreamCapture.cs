@@ -264,11 +264,11 @@ internal sealed class FacilityStreamCapture : IDisposable
     static string? SafeExceptionMessage(Exception exception) {
         // User-profile paths are redacted first, then key=value secrets. The 120-character cut
         // comes after redaction, so the markers count toward it. Example: "token=abc123, x"
-        // becomes "[REDACTED], x".
+        // becomes "[REDACTED], x", and "Authorization: Bearer abc123" becomes "[REDACTED]".
         var redacted = Regex.Replace(exception.Message ?? "",
             @"(?i)(?:[a-z]:\\(?:users|documents and settings)\\[^\s]+|/(?:home|users|root)/[^\s]+)", "[REDACTED_PATH]");
         redacted = Regex.Replace(redacted,
-            @"(?i)\b(?:authorization|bearer|password|token|cookie|api[_-]?key|secret)\s*[:=]\s*[^\s,;]+", "[REDACTED]");
+            @"(?i)\b(?:authorization|bearer|password|token|cookie|api[_-]?key|secret)\s*[:=]\s*(?:bearer\s+)?[^\s,;]+", "[REDACTED]");
         return redacted[..Math.Min(120, redacted.Length)];
     }
     /// <summary>
@@ -384,7 +384,7 @@ internal sealed class FacilityStreamCapture : IDisposable
                 }
                 // OnDispatch later overwrites these fields from the record header whenever the
                 // request id matches.
-                if (id == 29 && cbData >= HeaderBytes + 4 &&
+                if (id == 28 && cbData >= HeaderBytes + 4 &&
                     (int)(item["declared_size_bytes"] ?? 0) >= HeaderBytes + 4) {
                     var type = Marshal.ReadInt32(data, 24);
                     var count = (uint)Marshal.ReadInt32(data, 36);
@@ -412,8 +412,8 @@ internal sealed class FacilityStreamCapture : IDisposable
         FacilityNative.SimConnectRecvIdException => "SIMCONNECT_RECV_ID_EXCEPTION",
         FacilityNative.SimConnectRecvIdOpen => "SIMCONNECT_RECV_ID_OPEN",
         FacilityNative.SimConnectRecvIdQuit => "SIMCONNECT_RECV_ID_QUIT",
-        29 => "SIMCONNECT_RECV_ID_FACILITY_DATA",
-        30 => "SIMCONNECT_RECV_ID_FACILITY_DATA_END",
+        28 => "SIMCONNECT_RECV_ID_FACILITY_DATA",
+        29 => "SIMCONNECT_RECV_ID_FACILITY_DATA_END",
         _ => null
     };
 
@@ -421,8 +421,8 @@ internal sealed class FacilityStreamCapture : IDisposable
         FacilityNative.SimConnectRecvIdException => "SIMCONNECT_RECV_EXCEPTION",
         FacilityNative.SimConnectRecvIdOpen => "SIMCONNECT_RECV_OPEN",
         FacilityNative.SimConnectRecvIdQuit => "SIMCONNECT_RECV_QUIT",
-        29 => "SIMCONNECT_RECV_FACILITY_DATA",
-        30 => "SIMCONNECT_RECV_FACILITY_DATA_END",
+        28 => "SIMCONNECT_RECV_FACILITY_DATA",
+        29 => "SIMCONNECT_RECV_FACILITY_DATA_END",
         _ => "unclassified_simconnect_receive"
     };
     static string? FacilityTypeName(int type) => type switch {
@@ -611,7 +611,7 @@ internal sealed class FacilityStreamCapture : IDisposable
         try {
             Marshal.Copy(new byte[44], 0, malformedFacility, 44);
             Marshal.WriteInt32(malformedFacility, 0, 44);
-            Marshal.WriteInt32(malformedFacility, 8, 29);
+            Marshal.WriteInt32(malformedFacility, 8, 28);
             Marshal.WriteInt32(malformedFacility, 12, (int)RequestId);
             Marshal.WriteInt32(malformedFacility, 24, 999);
             Marshal.WriteInt32(malformedFacility, 36, 5);

@@ -416,6 +416,12 @@ internal static partial class Program
         catch (Exception ex)
         {
             BeginReconnectCycle();
+            // A session that opened but failed while registering is torn down, so the loop opens
+            // a new one after the delay instead of keeping the broken session.
+            if (_simConnect != null)
+            {
+                DisconnectSimConnect("connect_open_failure");
+            }
             RuntimeConnectionIdentity.Invalidate("connection_closed");
             _isConnected = false;
             _reconnectState = "connect_open_failed";

@@ -309,11 +309,12 @@ internal sealed class MsfsReconnectDiagnostics
         // Order matters: patterns run before control-character stripping and whitespace
         // collapsing, and truncation runs last. Cutting first could split a secret so no pattern
         // matches it. A drive or UNC path is replaced up to the next line break or quote, so the
-        // rest of that line goes too.
+        // rest of that line goes too. The bearer pattern runs before the key pattern, which would
+        // otherwise take only the scheme word of "Authorization: Bearer x" and leave the token.
         value = WindowsPathPattern.Replace(value, "[PATH]");
         value = UnixPersonalPathPattern.Replace(value, "[PATH]");
-        value = SecretPattern.Replace(value, "[SECRET]");
         value = BearerPattern.Replace(value, "[SECRET]");
+        value = SecretPattern.Replace(value, "[SECRET]");
         value = EmailPattern.Replace(value, "[EMAIL]");
         // Drops control characters except whitespace ones such as tab, CR and LF. The next step
         // folds those into single spaces.

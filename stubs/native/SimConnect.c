@@ -28,8 +28,8 @@
 #define E_INVALIDARG ((int32_t)0x80070057)
 #define RECV_ID_EXCEPTION 1
 #define RECV_ID_OPEN 2
-#define RECV_ID_FACILITY_DATA 29
-#define RECV_ID_FACILITY_DATA_END 30
+#define RECV_ID_FACILITY_DATA 28
+#define RECV_ID_FACILITY_DATA_END 29
 /* dwException of a request for an airport the file lacks. */
 #define EXCEPTION_UNKNOWN_FACILITY 1
 #define MAX_AIRPORTS 32

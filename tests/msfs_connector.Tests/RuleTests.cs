@@ -1,7 +1,8 @@
 using msfs_connector;
 
 /// <summary>
-/// Rules the jobs rest on: option parsing and the facility layout admission.
+/// Rules the jobs rest on: option parsing, the facility layout admission and the redaction of
+/// exception messages in the reconnect diagnostics.
 /// </summary>
 public class RuleTests
 {
@@ -39,5 +40,13 @@ public class RuleTests
         Assert.Equal("simulator_open_identity_unrecognized", reason);
         Assert.Null(FacilityLayout.Select(new() { ["status"] = "unavailable" }, out reason));
         Assert.Equal("simulator_open_identity_unavailable", reason);
+    }
+
+    [Fact]
+    public void AnAuthorizationHeaderLosesItsBearerToken()
+    {
+        var message = MsfsReconnectDiagnostics.SanitizeExceptionMessage("request failed: Authorization: Bearer abc123.def");
+        Assert.DoesNotContain("abc123", message);
+        Assert.StartsWith("request failed: [SECRET]", message);
     }
 }
