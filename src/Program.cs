@@ -417,7 +417,7 @@ internal static partial class Program
         {
             BeginReconnectCycle();
             // A session that opened but failed while registering is torn down, so the loop opens
-            // a new one after the delay instead of keeping the broken session.
+            // a new one after the delay.
             if (_simConnect != null)
             {
                 DisconnectSimConnect("connect_open_failure");

@@ -309,8 +309,8 @@ internal sealed class MsfsReconnectDiagnostics
         // Order matters: patterns run before control-character stripping and whitespace
         // collapsing, and truncation runs last. Cutting first could split a secret so no pattern
         // matches it. A drive or UNC path is replaced up to the next line break or quote, so the
-        // rest of that line goes too. The bearer pattern runs before the key pattern, which would
-        // otherwise take only the scheme word of "Authorization: Bearer x" and leave the token.
+        // rest of that line goes too. The bearer pattern runs before the key pattern, so
+        // "Authorization: Bearer x" is replaced whole.
         value = WindowsPathPattern.Replace(value, "[PATH]");
         value = UnixPersonalPathPattern.Replace(value, "[PATH]");
         value = BearerPattern.Replace(value, "[SECRET]");
