@@ -1,4 +1,3 @@
-// File: facility_layout.cs
 using System;
 using System.Collections.Generic;
 using System.Linq;

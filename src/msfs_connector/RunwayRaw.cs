@@ -1,4 +1,3 @@
-// File: runway_raw.cs
 using System.Collections.Generic;
 
 namespace msfs_connector;
