@@ -201,12 +201,12 @@ internal static class FacilityRuntimeIdentity
         if (!Equals(identity.Snapshot()["status"], "unavailable"))
             throw new InvalidDataException("closed_identity_revived");
         // A new Begin makes the earlier generation stale, so its open must not apply. The open for
-        // the new generation, held in stale, then does apply.
-        long stale = identity.Begin();
+        // the new generation, held in current, then does apply.
+        long current = identity.Begin();
         identity.Opened(generation, open);
         if (!Equals(identity.Snapshot()["status"], "unavailable"))
             throw new InvalidDataException("late_identity_revived");
-        identity.Opened(stale, open);
+        identity.Opened(current, open);
         // before carries the earlier generation and after the newer one, so the change flag must
         // be true. A context with an empty lifecycle still has to fit the byte limit.
         var context = Context(Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), "2.4.117",

@@ -952,8 +952,8 @@ internal sealed class FacilityStreamCapture : IDisposable
         } finally { _currentCallbackDiagnostic = null; }
     }
     /// <summary>
-    /// Body fields are read in sequence. Three doubles (24), three floats (36), the designator
-    /// (40), the primary name (48), two ints (56), the secondary name (64) and two ints (72). The
+    /// Body fields are read in sequence. Three doubles (24), three floats (36), the surface (40),
+    /// the primary name (48), two ints (56), the secondary name (64) and two ints (72). The
     /// four optional status bytes bring it to 76. The read position must then equal the layout's
     /// RunwayBodyBytes.
     /// </summary>
@@ -962,16 +962,16 @@ internal sealed class FacilityStreamCapture : IDisposable
         int o = 0;
         var lat = ReadDouble(p, ref o); var lon = ReadDouble(p, ref o); var alt = ReadDouble(p, ref o);
         var hdg = ReadFloat(p, ref o); var len = ReadFloat(p, ref o); var wid = ReadFloat(p, ref o);
-        var designator = ReadInt(p, ref o); var primary = ReadFixedAscii(IntPtr.Add(p, o), 8); o += 8;
-        var pd = ReadInt(p, ref o); var po = ReadInt(p, ref o);
+        var surface = ReadInt(p, ref o); var primary = ReadFixedAscii(IntPtr.Add(p, o), 8); o += 8;
+        var primaryNumber = ReadInt(p, ref o); var primaryDesignator = ReadInt(p, ref o);
         var secondary = ReadFixedAscii(IntPtr.Add(p, o), 8); o += 8;
-        var sd = ReadInt(p, ref o); var so = ReadInt(p, ref o);
+        var secondaryNumber = ReadInt(p, ref o); var secondaryDesignator = ReadInt(p, ref o);
         // The status bytes exist only when the layout has runway status flags; otherwise the
         // values stay null.
-        bool? activeLeft = _layout!.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
-        bool? activeRight = _layout.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
-        bool? closedLeft = _layout.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
-        bool? closedRight = _layout.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
+        bool? primaryClosed = _layout!.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
+        bool? secondaryClosed = _layout.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
+        bool? primaryLanding = _layout.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
+        bool? secondaryLanding = _layout.RunwayStatusFlags ? ReadByte(p, ref o) != 0 : null;
         // Checked before the value ranges so that a layout disagreement is reported as such rather
         // than as bad geometry.
         if (o != _layout.RunwayBodyBytes) throw new InvalidDataException("runway_layout_offset_mismatch");
@@ -985,26 +985,26 @@ internal sealed class FacilityStreamCapture : IDisposable
             hdg is < 0 or > 360 || len is <= 1 or > 20000 || wid <= 0 || wid > 1000 ||
             wid > len)
             throw new InvalidDataException("invalid_runway_geometry");
-        // Raw designator and offset codes are kept as read, within 0 to 44 and 0 to 6.
-        if (pd is < 0 or > 44 || sd is < 0 or > 44 ||
-            po is < 0 or > 6 || so is < 0 or > 6)
+        // Raw number and designator codes are kept as read, within 0 to 44 and 0 to 6.
+        if (primaryNumber is < 0 or > 44 || secondaryNumber is < 0 or > 44 ||
+            primaryDesignator is < 0 or > 6 || secondaryDesignator is < 0 or > 6)
             throw new InvalidDataException("invalid_runway_identity");
         // Starts with an empty pavement list that ParsePavement fills later.
         _runways.Add(new RunwayRaw(unique, parent, itemIndex, listSize, lat, lon, alt, hdg, len, wid,
-            designator, primary, pd, po, secondary, sd, so,
-            activeLeft, activeRight, closedLeft, closedRight,
+            surface, primary, primaryNumber, primaryDesignator, secondary, secondaryNumber, secondaryDesignator,
+            primaryClosed, secondaryClosed, primaryLanding, secondaryLanding,
             new List<PavementRaw>()));
     }
     /// <summary>
-    /// The pavement body is width, heavy length and an int flag, 12 bytes in all. The ordinal
+    /// The pavement body is length, width and an int enable flag, 12 bytes in all. The ordinal
     /// counts pavements per parent runway in arrival order. The first is labelled primary and the
     /// second secondary purely by that order, and any third is marked unexpected.
     /// </summary>
     void ParsePavement(IntPtr p, uint unique, uint parent, uint itemIndex, uint listSize)
     {
         int o = 0;
-        var width = ReadFloat(p, ref o); var heavyLength = ReadFloat(p, ref o);
-        var heavyPng = ReadInt(p, ref o) != 0;
+        var length = ReadFloat(p, ref o); var width = ReadFloat(p, ref o);
+        var enabled = ReadInt(p, ref o) != 0;
         var ordinal = _pavementOrdinals.TryGetValue(parent, out var previous) ? previous + 1 : 1;
         _pavementOrdinals[parent] = ordinal;
         var evidence = ordinal switch {
@@ -1014,7 +1014,7 @@ internal sealed class FacilityStreamCapture : IDisposable
         // runway, or whose parent is not a runway, fails the whole capture.
         var owner = _runways.FirstOrDefault(r => r.UniqueRequestId == parent) ?? throw new InvalidDataException("orphan_pavement_child");
         owner.Pavements.Add(new PavementRaw(unique, parent, itemIndex, listSize, ordinal,
-            evidence, width, heavyLength, heavyPng));
+            evidence, length, width, enabled));
     }
     /// <summary>
     /// C# evaluates arguments left to right, so the reads consume the body in order: three doubles,

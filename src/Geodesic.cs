@@ -16,7 +16,7 @@ internal static class Geodesic
         double bearingDeg,
         double distanceM)
     {
-        const double a = 6356752.3142451793;
+        const double b = 6356752.3142451793;
         double alpha1 = bearingDeg * Math.PI / 180.0;
         double phi1 = lat * Math.PI / 180.0;
         double lambda1 = lon * Math.PI / 180.0;
@@ -29,12 +29,12 @@ internal static class Geodesic
         double sigma1 = Math.Atan2(u1, cosAlpha1);
         double sinAlpha = cosU1 * sinAlpha1;
         double cosSquaredAlpha = 1.0 - sinAlpha * sinAlpha;
-        double uSquared = cosSquaredAlpha * (40680631590769.0 - a * a) / (a * a);
+        double uSquared = cosSquaredAlpha * (40680631590769.0 - b * b) / (b * b);
         double bigA = 1.0 + uSquared / 16384.0 * (4096.0 + uSquared * (-768.0 + uSquared * (320.0 - 175.0 * uSquared)));
         double bigB = uSquared / 1024.0 * (256.0 + uSquared * (-128.0 + uSquared * (74.0 - 47.0 * uSquared)));
         // First guess of the angular distance, ignoring the correction term. The loop below
         // refines it.
-        double sigma = distanceM / (a * bigA);
+        double sigma = distanceM / (b * bigA);
 
         double previous;
         double twoSigmaM;
@@ -58,7 +58,7 @@ internal static class Geodesic
                     (-3.0 + 4.0 * cos2SigmaM * cos2SigmaM)));
             // Each pass starts again from the uncorrected term and adds the new correction, so an
             // error in one pass does not build up in later ones.
-            sigma = distanceM / (a * bigA) + deltaSigma;
+            sigma = distanceM / (b * bigA) + deltaSigma;
         }
         while (Math.Abs(sigma - previous) > 1e-12);
 

@@ -219,7 +219,7 @@ internal static partial class Program {
                 requestId.Value,
                 _runtimeConnectionGeneration,
                 probeReceipt);
-            if (!answered.Item1) return 1;
+            if (!answered.Matched) return 1;
             var sample = new TelemetryData {
                 AbsoluteTime = 6.39297532985E+10 + (0.5 * index),
                 SimulationRate = 1,
@@ -249,8 +249,8 @@ internal static partial class Program {
                 System.DateTime.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture),
                 (
                     requestId.Value,
-                    answered.Item3,
-                    answered.Item2
+                    answered.Status,
+                    answered.Issued
                 )
             );
             Console.WriteLine(raw);

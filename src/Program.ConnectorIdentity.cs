@@ -32,7 +32,7 @@ internal static partial class Program
             var cycleId = _reconnectCycleId;
             var attempts = _reconnectAttemptCount;
             var successes = _reconnectSuccessCount;
-            var seconds = 0;
+            var payloads = 0;
             for (var index = 0; index < 2_000; index++)
             {
                 if (index == 1_000)
@@ -77,7 +77,7 @@ internal static partial class Program
                 }
                 // The result is discarded. The call only proves each fragment stays serializable.
                 JsonSerializer.Serialize(normalFragment);
-                seconds += 1;
+                payloads += 1;
             }
 
             var injectedFailureFragment = new Dictionary<string, object?>
@@ -126,7 +126,7 @@ internal static partial class Program
                 !unsupportedPayload.Contains("SIM ON GROUND", StringComparison.Ordinal) ||
                 injectedFailureFragment.ContainsKey(
                     "msfs_runway_geometry_diagnostics") ||
-                seconds != 2_000 ||
+                payloads != 2_000 ||
                 _reconnectCycleId != cycleId ||
                 _reconnectAttemptCount != attempts ||
                 _reconnectSuccessCount != successes ||
@@ -142,7 +142,7 @@ internal static partial class Program
 
             Console.WriteLine(
                 "MSFS telemetry diagnostic containment probe passed: payloads=" +
-                seconds.ToString(CultureInfo.InvariantCulture) +
+                payloads.ToString(CultureInfo.InvariantCulture) +
                 " injected_failure=contained reconnect_delta=0 " +
                 "connector_instance_stable=true.");
             return 0;

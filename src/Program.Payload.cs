@@ -358,8 +358,8 @@ internal static partial class Program
 			                ["request_issued_monotonic_sec"] =
 			                    currentFrame?.Sent is { } direct
 			                        ? (double)direct / Stopwatch.Frequency
-			                        : _lastTelemetryCall is { } ordered && ordered.Sequence == actual.RequestId
-			                            ? (double)ordered.IssuedTicks /
+			                        : _lastTelemetryCall is { } lastCall && lastCall.Sequence == actual.RequestId
+			                            ? (double)lastCall.IssuedTicks /
 			                              Stopwatch.Frequency : -1.0,
 			                ["callback_monotonic_sec"] =
 			                    (double)callbackTicks.Value / Stopwatch.Frequency,
