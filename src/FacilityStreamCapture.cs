@@ -103,7 +103,7 @@ internal sealed class FacilityStreamCapture : IDisposable
         // The stored callback error is checked before the open flag, so the underlying cause is
         // surfaced in place of the generic identity error.
         if (_callbackError is not null) {
-            var failure = _failureMonotonicTicks ?? (_failureMonotonicTicks = Stopwatch.GetTimestamp());
+            _failureMonotonicTicks ??= Stopwatch.GetTimestamp();
             throw new InvalidOperationException("facility_callback_failed", _callbackError);
         }
         if (!_openObserved) throw new InvalidDataException("facility_simulator_identity_unavailable");
@@ -144,7 +144,7 @@ internal sealed class FacilityStreamCapture : IDisposable
         }
         if (_callbackError is not null) {
             _requestInFlight = false;
-            var failure = _failureMonotonicTicks ?? (_failureMonotonicTicks = Stopwatch.GetTimestamp());
+            _failureMonotonicTicks ??= Stopwatch.GetTimestamp();
             throw new InvalidOperationException("facility_callback_failed", _callbackError);
         }
         if (!_done.IsSet) throw new TimeoutException("facility_timeout");
@@ -163,7 +163,7 @@ internal sealed class FacilityStreamCapture : IDisposable
     internal void RecordFailure(Exception exception)
     {
         try {
-            var failure = _failureMonotonicTicks ?? (_failureMonotonicTicks = Stopwatch.GetTimestamp());
+            _failureMonotonicTicks ??= Stopwatch.GetTimestamp();
             _exceptionType = SafeExceptionType(exception);
             _innerExceptionType = exception.InnerException is null ? null : SafeExceptionType(exception.InnerException);
             _failureCallsiteId ??= _safeCallsiteId;
@@ -522,7 +522,7 @@ internal sealed class FacilityStreamCapture : IDisposable
             Marshal.WriteInt32(open, 0, 308);
             Marshal.WriteInt32(open, 8, FacilityNative.SimConnectRecvIdOpen);
             // NULL-terminated 256-byte application name and identity fields at fixed SDK offsets.
-            var nameBytes = System.Text.Encoding.ASCII.GetBytes(name);
+            var nameBytes = Encoding.ASCII.GetBytes(name);
             // Capped at 255 bytes, so the last byte of the 256-byte name field stays zero.
             Marshal.Copy(nameBytes, 0, IntPtr.Add(open, 12), Math.Min(255, nameBytes.Length));
             Marshal.WriteInt32(open, 268, unchecked((int)major));
@@ -553,8 +553,8 @@ internal sealed class FacilityStreamCapture : IDisposable
         var snapshot = capture.DiagnosticsSnapshot("TEST", "arrival_context", new());
         var events = (Dictionary<string, object>[])snapshot["callback_events"];
         if (Convert.ToInt32(snapshot["callback_summaries_emitted"], CultureInfo.InvariantCulture) != 32 ||
-            events.Length != 8 || Convert.ToInt32(snapshot["callback_summaries_dropped"], CultureInfo.InvariantCulture) != 24 ||
-            Convert.ToInt32(snapshot["callback_summaries_high_water"], CultureInfo.InvariantCulture) != 8 ||
+            events.Length != CallbackDiagnosticCap || Convert.ToInt32(snapshot["callback_summaries_dropped"], CultureInfo.InvariantCulture) != 24 ||
+            Convert.ToInt32(snapshot["callback_summaries_high_water"], CultureInfo.InvariantCulture) != CallbackDiagnosticCap ||
             Convert.ToInt32(events[^1]["callback_sequence"], CultureInfo.InvariantCulture) != 32 ||
             Convert.ToInt32(snapshot["facility_query_id"], CultureInfo.InvariantCulture) != RequestId ||
             Convert.ToInt32(snapshot["facility_define_id"], CultureInfo.InvariantCulture) != DefinitionId ||
@@ -934,7 +934,7 @@ internal sealed class FacilityStreamCapture : IDisposable
         // cap.
         if ((type == TypeRunway && _runways.Count >= 64) || (type == TypeStart && _starts.Count >= 64))
             throw new InvalidDataException("facility_record_limit");
-        _lifecycle.RecordSeen(type, 0, 1, 2, TypePavement);
+        _lifecycle.RecordSeen(type, TypeAirport, TypeRunway, TypeStart, TypePavement);
         var record = IntPtr.Add(data, HeaderBytes);
         SetDiagnosticStage("facility_record_parse");
         if (type == TypeAirport)
@@ -1081,7 +1081,7 @@ internal sealed class FacilityStreamCapture : IDisposable
     /// zero because record handling does not read the message id, and offset 28 is not read by
     /// OnDispatch.
     /// </summary>
-    internal static void DispatchSyntheticFacility(FacilityStreamCapture target, int type, int bytes, uint unique, uint parent, uint index, uint count, int request = 101)
+    internal static void DispatchSyntheticFacility(FacilityStreamCapture target, int type, int bytes, uint unique, uint parent, uint index, uint count, int request = (int)RequestId)
     {
         // Production open admission precedes any SIMCONNECT_RECV_FACILITY_DATA record.
         if (!target._openObserved) DispatchSyntheticOpen(target);

@@ -146,7 +146,7 @@ internal sealed class FslabsFcuRequestGate
                  .Select(entry => entry.Key).ToArray()) _pending.Remove(expired);
         // At most 8 requests may be in flight. Once ids reach 1,000,000,000, issuing stops for
         // good, since Reset doesn't rewind the counter.
-        if (_pending.Count >= MaxPending || _nextRequestId >= 1_000_000_000u) return null;
+        if (_pending.Count >= MaxPending || _nextRequestId >= TelemetryRequestGate.FirstId) return null;
         uint id = _nextRequestId++;
         // Records the profile generation at issue time, so Accept can tell whether the profile
         // changed in the meantime.

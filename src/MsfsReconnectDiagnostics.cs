@@ -160,7 +160,7 @@ internal sealed class MsfsReconnectDiagnostics
         new()
         {
             DefaultIgnoreCondition =
-                System.Text.Json.Serialization.JsonIgnoreCondition
+                JsonIgnoreCondition
                     .WhenWritingNull,
             PropertyNamingPolicy =
                 System.Text.Json.JsonNamingPolicy.SnakeCaseLower,

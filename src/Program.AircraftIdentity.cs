@@ -173,7 +173,7 @@ internal static partial class Program {
     /// the first failure. Each payload is written to stdout.
     /// </summary>
     private static int RunAcquisitionPayloadProbe() {
-        var stopwatchFrequency = System.Diagnostics.Stopwatch.Frequency;
+        var stopwatchFrequency = Stopwatch.Frequency;
         if (!TelemetryRequestGate.SelfTest()
             || !TelemetryFrameTrigger.SelfTest()) return 1;
         _telemetryGate = new TelemetryRequestGate(stopwatchFrequency);
@@ -186,7 +186,7 @@ internal static partial class Program {
         _targetHost = "127.0.0.1";
         // Start 0.6 s in the past, so every simulated timestamp below stays behind the real clock.
         // Frequency is multiplied before dividing to keep integer tick precision.
-        var probeStart = System.Diagnostics.Stopwatch.GetTimestamp()
+        var probeStart = Stopwatch.GetTimestamp()
             - stopwatchFrequency * 60L / 100L;
         for (var index = 0; index < 2; index++) {
             var requestId = _telemetryGate.Issue(
@@ -316,7 +316,7 @@ internal static partial class Program {
             // The evidence must stay under 8192 UTF-8 bytes and must not contain the user-name
             // segment or drive prefix of the loaded path. The loaded path must also not set the
             // adapter hint; it is observation-only.
-            var evidence = System.Text.Json.JsonSerializer.Serialize(
+            var evidence = JsonSerializer.Serialize(
                 BuildAircraftIdentityProbeEvidence(1)
             );
             if (System.Text.Encoding.UTF8.GetByteCount(evidence) >= 8192
@@ -402,7 +402,7 @@ internal static partial class Program {
             throw new InvalidOperationException(
                 "AircraftLoaded Windows path sanitization failed.");
         }
-        var serialized = System.Text.Json.JsonSerializer.Serialize(first);
+        var serialized = JsonSerializer.Serialize(first);
         if (serialized.Contains("Alice", StringComparison.OrdinalIgnoreCase)
             || serialized.Contains("C:", StringComparison.OrdinalIgnoreCase)
             || serialized.Contains("Community", StringComparison.OrdinalIgnoreCase)
@@ -436,7 +436,7 @@ internal static partial class Program {
                 throw new InvalidOperationException(
                     "AircraftLoaded safe path case failed.");
             }
-            _ = System.Text.Json.JsonSerializer.Serialize(sanitized);
+            _ = JsonSerializer.Serialize(sanitized);
         }
         // Empty input and ".." traversal must yield status "invalid" with every derived field
         // null.
@@ -705,19 +705,19 @@ internal static partial class Program {
             for (var index = 0; index < 2500; index++) {
                 Record("connect_attempt", 5 + index, 5 + index, 1);
             }
-            var store = System.Text.Json.JsonSerializer.Deserialize<MsfsReconnectEventStore>(
+            var store = JsonSerializer.Deserialize<MsfsReconnectEventStore>(
                 File.ReadAllText(path),
-                new System.Text.Json.JsonSerializerOptions {
-                    PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.SnakeCaseLower
+                new JsonSerializerOptions {
+                    PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower
                 }
             );
             // Redaction is checked on the file text as written, not on the deserialised model, so
             // a secret left in any field is caught.
             var raw = File.ReadAllText(path);
             var summary = store?.Instances.Single(item => item.ConnectorInstanceId == "probe-instance");
-            if (store is null || store.Schema != "acars_v2.msfs_connector_reconnect_event_store.v1"
-                || store.Events.Count > 2048
-                || new FileInfo(path).Length > 1048576L
+            if (store is null || store.Schema != MsfsReconnectDiagnostics.StoreSchema
+                || store.Events.Count > MsfsReconnectDiagnostics.MaxEvents
+                || new FileInfo(path).Length > MsfsReconnectDiagnostics.MaxStorageBytes
                 || summary is null
                 || summary.ReconnectAttemptCount != 2504
                 || summary.ReconnectSuccessCount != 1

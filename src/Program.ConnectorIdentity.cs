@@ -53,8 +53,7 @@ internal static partial class Program
                     normalFragment,
                     () => new Dictionary<string, object?>
                     {
-                        ["schema_version"] =
-                            "acars_v2.msfs_facility_runway_geometry_raw.v1",
+                        ["schema_version"] = RunwayFacilityDiagnosticService.Schema,
                         ["request_uuid"] = Guid.NewGuid().ToString(),
                     },
                     reportFailure: false))
@@ -806,7 +805,7 @@ internal static partial class Program
     /// </summary>
     private static string SanitizePathCandidate(string value)
     {
-        var builder = new System.Text.StringBuilder(Math.Min(value.Length, 128));
+        var builder = new StringBuilder(Math.Min(value.Length, 128));
         var previousReplacement = false;
         foreach (var ch in RemoveControlCharacters(value))
         {

@@ -280,7 +280,7 @@ internal static partial class Program
 	                    ["sample_sequence"] = _automaticFmaSequence,
 	                    ["observed_at_utc"] = _automaticFmaObservedAtUtc,
 	                    ["source_age_ms_at_send"] = _automaticFmaObservedTimestamp > 0
-	                        ? System.Diagnostics.Stopwatch.GetElapsedTime(
+	                        ? Stopwatch.GetElapsedTime(
 	                            _automaticFmaObservedTimestamp).TotalMilliseconds
 	                        : -1.0,
 	                    ["raw_sources"] = rawSources,
@@ -295,9 +295,9 @@ internal static partial class Program
 	            _fslabsFcuIdentityGeneration == _aircraftIdentityGeneration &&
 	            _fslabsFcuProfileGeneration == FslabsFcuGate.ProfileGeneration &&
 	            DateTime.UtcNow - _fslabsFcuObservedUtc <= TimeSpan.FromSeconds(2.5)) {
-	            payload["msfs_fslabs_fcu_diagnostics"] =
+	            payload[FslabsFcuDiagnostics.PayloadKey] =
 	                new Dictionary<string, object?> {
-	                    ["schema_version"] = "acars_v2.msfs_fslabs_fcu_raw.v1",
+	                    ["schema_version"] = FslabsFcuDiagnostics.SchemaVersion,
 	                    ["source_status"] = "RAW_ONLY_PRESENCE_UNKNOWN",
 	                    ["identity_generation"] = _fslabsFcuIdentityGeneration,
 	                    ["profile_generation"] = _fslabsFcuProfileGeneration,
@@ -306,7 +306,7 @@ internal static partial class Program
 	                    ["sample_sequence"] = _fslabsFcuSequence,
 	                    ["observed_at_utc"] = _fslabsFcuObservedAtUtc,
 	                    ["source_age_ms_at_send"] = _fslabsFcuObservedTimestamp > 0
-	                        ? System.Diagnostics.Stopwatch.GetElapsedTime(
+	                        ? Stopwatch.GetElapsedTime(
 	                            _fslabsFcuObservedTimestamp).TotalMilliseconds
 	                        : -1.0,
 	                    ["raw_sources"] = FslabsFcuDiagnostics.RawSources(_latestFslabsFcu),
@@ -351,7 +351,7 @@ internal static partial class Program
 			        payload["msfs_acquisition_request"] = acquisition is { } actual
 			            ? new Dictionary<string, object?>
 			            {
-			                ["schema"] = "acars_v2.msfs_acquisition_request.v1",
+			                ["schema"] = TelemetryRequestGate.Schema,
 			                ["request_id"] = actual.RequestId,
 			                ["state"] = actual.State,
 			                ["connection_generation"] = _runtimeConnectionGeneration,
@@ -395,7 +395,7 @@ internal static partial class Program
 			            }
 			            : new Dictionary<string, object?>
 			            {
-			                ["schema"] = "acars_v2.msfs_acquisition_request.v1",
+			                ["schema"] = TelemetryRequestGate.Schema,
 			                ["state"] = "UNTRACKED",
 			                ["connection_generation"] = _runtimeConnectionGeneration
 			            };
@@ -432,7 +432,7 @@ internal static partial class Program
             encoded = JsonSerializer.Serialize(payload);
         }
     	    if (Encoding.UTF8.GetByteCount(encoded) > 61_440 &&
-    	        payload.Remove("msfs_fslabs_fcu_diagnostics")) {
+    	        payload.Remove(FslabsFcuDiagnostics.PayloadKey)) {
     	        ReportOptionalDiagnosticFailure(new InvalidDataException(
     	            "fslabs_fcu_diagnostic_udp_payload_limit"));
     	        encoded = JsonSerializer.Serialize(payload);

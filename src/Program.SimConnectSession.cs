@@ -226,7 +226,7 @@ internal static partial class Program
         return FslabsFcuGate.Allowed(
             AutomaticFmaEnabled,
             !_identityRefreshPending,
-            _stableAdapterHint == "fslabs_a321",
+            _stableAdapterHint == FslabsFcuDiagnostics.AdapterHint,
             _runtimeConnectionGeneration,
             _aircraftIdentityGeneration
         );
@@ -317,14 +317,12 @@ internal static partial class Program
 
     static void OnRecvException(SimConnect sender, SIMCONNECT_RECV_EXCEPTION data)
     {
-        const string diagnosticState = "simconnect_exception";
-        int? protocolCode = Convert.ToInt32(
-            data.dwException,
-            CultureInfo.InvariantCulture
-        );
         RecordReconnectDiagnostic(
-            diagnosticState,
-            simconnectExceptionValue: protocolCode
+            "simconnect_exception",
+            simconnectExceptionValue: Convert.ToInt32(
+                data.dwException,
+                CultureInfo.InvariantCulture
+            )
         );
         Console.WriteLine($"SimConnect exception: {data.dwException}");
     }
@@ -438,7 +436,7 @@ internal static partial class Program
 
     static void OnRecvEvent(SimConnect sender, SIMCONNECT_RECV_EVENT data)
     {
-        if (data.uEventID == 4)
+        if (data.uEventID == (uint)SystemEvent.ApproachPause)
         {
             if (!ReferenceEquals(sender, _simConnect))
             {
@@ -465,7 +463,7 @@ internal static partial class Program
                 _frameEventsSinceRequest = 0;
             }
         }
-        else if (data.uEventID == 2)
+        else if (data.uEventID == (uint)SystemEvent.Pause)
         {
             _simPaused = data.dwData != 0;
         }
@@ -536,8 +534,8 @@ internal static partial class Program
         }
         // FSLabs request ids lie in [1000, 1000000000). A reply is kept only if the gate accepts
         // it for the current connection and aircraft generations and capture is still allowed.
-        if (data.dwRequestID >= 1000u
-            && data.dwRequestID < 1000000000u)
+        if (data.dwRequestID >= FslabsFcuRequestGate.FirstRequestId
+            && data.dwRequestID < TelemetryRequestGate.FirstId)
         {
             if (FslabsFcuGate.Accept(
                     data.dwRequestID,

@@ -64,12 +64,11 @@ internal sealed class TelemetryFrameTrigger
         // The frame is kept only if the dispatch itself falls inside the window. With a wait of
         // 250, a cycle armed at 3000, framed at 3010 and dispatched at 3300 is 300 past Armed, so
         // Frame is dropped.
-        Cycle dispatched = cycle with
+        Current = cycle with
         {
             Sent = now,
             Frame = now >= cycle.Armed && now - cycle.Armed <= _maximumWait ? cycle.Frame : null,
         };
-        Current = dispatched;
         return Current;
     }
 
@@ -89,8 +88,7 @@ internal sealed class TelemetryFrameTrigger
 
         // Marking the cycle as sent with no frame makes Ready false, so a later Dispatch returns
         // null.
-        var abandoned = cycle with { Frame = null, Sent = now };
-        Current = abandoned;
+        Current = cycle with { Frame = null, Sent = now };
     }
 
     /// <summary>
