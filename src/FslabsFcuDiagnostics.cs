@@ -128,11 +128,11 @@ internal sealed class FslabsFcuRequestGate
         catch (Exception ex) when (ex is KeyNotFoundException or InvalidOperationException or FormatException)
         { return false; }
     }
-    internal bool Allowed(bool flag, bool identityFresh, bool fslabsHint, long connection, int aircraft)
+    internal bool Allowed(bool featureEnabled, bool identityFresh, bool fslabsHint, long connection, int aircraft)
     {
         // Any failed condition, including a lease older than 2 seconds, also drops all pending
         // requests.
-        if (!flag || !identityFresh || !fslabsHint || !_confirmedFslabs || _connection != connection
+        if (!featureEnabled || !identityFresh || !fslabsHint || !_confirmedFslabs || _connection != connection
             || _aircraft != aircraft || _profileGeneration < 0 || _confirmedAt == 0
             || Stopwatch.GetTimestamp() - _confirmedAt > LeaseTicks) { _pending.Clear(); return false; }
         return true;

@@ -542,7 +542,7 @@ internal static partial class Program
     /// Each value is written under several alias keys. A blank source writes no keys rather than
     /// empty ones. The short name prefers the ATC model and falls back to the title.
     /// </summary>
-    private static void AddIdentityAliases(Dictionary<string, object?> obj)
+    private static void AddIdentityAliases(Dictionary<string, object?> payload)
     {
         var title = _stableTitle;
         var atcModel = _stableAtcModel;
@@ -550,35 +550,35 @@ internal static partial class Program
         var shortNameSource = !string.IsNullOrWhiteSpace(atcModel) ? atcModel : title;
         if (!string.IsNullOrWhiteSpace(title))
         {
-            obj["TITLE"] = title;
-            obj["title"] = title;
-            obj["aircraft_title"] = title;
-            obj["aircraft_name"] = title;
-            obj["sim_title"] = title;
+            payload["TITLE"] = title;
+            payload["title"] = title;
+            payload["aircraft_title"] = title;
+            payload["aircraft_name"] = title;
+            payload["sim_title"] = title;
         }
 
         if (!string.IsNullOrWhiteSpace(atcModel))
         {
-            obj["ATC MODEL"] = atcModel;
-            obj["atc model"] = atcModel;
-            obj["atc_model"] = atcModel;
+            payload["ATC MODEL"] = atcModel;
+            payload["atc model"] = atcModel;
+            payload["atc_model"] = atcModel;
         }
 
         if (!string.IsNullOrWhiteSpace(atcType))
         {
-            obj["ATC TYPE"] = atcType;
-            obj["atc type"] = atcType;
-            obj["atc_type"] = atcType;
-            obj["icao"] = atcType;
-            obj["aircraft_icao"] = atcType;
-            obj["icao_type"] = atcType;
+            payload["ATC TYPE"] = atcType;
+            payload["atc type"] = atcType;
+            payload["atc_type"] = atcType;
+            payload["icao"] = atcType;
+            payload["aircraft_icao"] = atcType;
+            payload["icao_type"] = atcType;
         }
 
         if (!string.IsNullOrWhiteSpace(shortNameSource))
         {
-            obj["model"] = shortNameSource;
-            obj["aircraft_model"] = shortNameSource;
-            obj["sim_model"] = shortNameSource;
+            payload["model"] = shortNameSource;
+            payload["aircraft_model"] = shortNameSource;
+            payload["sim_model"] = shortNameSource;
         }
     }
 

@@ -345,7 +345,7 @@ internal static partial class Program
 			        // Monotonic fields are Stopwatch ticks divided by Stopwatch.Frequency, giving
 			        // seconds; with a frequency of 10,000,000, 25,000,000 ticks give 2.5. The
 			        // issue time prefers the matched frame's Sent ticks. Failing that, it uses the
-			        // last telemetry call, but only when that call's sequence equals this request
+			        // last telemetry call, but only when that call's request id equals this request
 			        // id. It is -1.0 when neither applies. A null acquisition yields only the
 			        // UNTRACKED state and the connection generation.
 			        payload["msfs_acquisition_request"] = acquisition is { } actual
@@ -358,7 +358,7 @@ internal static partial class Program
 			                ["request_issued_monotonic_sec"] =
 			                    currentFrame?.Sent is { } direct
 			                        ? (double)direct / Stopwatch.Frequency
-			                        : _lastTelemetryCall is { } lastCall && lastCall.Sequence == actual.RequestId
+			                        : _lastTelemetryCall is { } lastCall && lastCall.RequestId == actual.RequestId
 			                            ? (double)lastCall.IssuedTicks /
 			                              Stopwatch.Frequency : -1.0,
 			                ["callback_monotonic_sec"] =

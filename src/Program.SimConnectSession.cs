@@ -16,7 +16,7 @@ internal static partial class Program
     /// A frame is waited for at most a quarter second after the cycle is armed.
     /// </summary>
     private static readonly TelemetryFrameTrigger TelemetryFrame = new(Stopwatch.Frequency / 4);
-    private static (uint Sequence, long IssuedTicks)? _lastTelemetryCall;
+    private static (uint RequestId, long IssuedTicks)? _lastTelemetryCall;
     private static (double Rate, double Speed, long Timestamp)? _lastFrameSample;
     static int _frameEventsSinceRequest;
     static bool _frameEventsAvailable;
